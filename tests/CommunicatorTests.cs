@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using GarreNix.Communicator;
+using GarreNix.Communicator.Messages;
+using Xunit;
+
+namespace Tests
+{
+    [DataContract]
+    public class TextMessage : BaseMessage
+    {
+        [DataMember]
+        public string Text { get; set; }
+    }
+
+    [DataContract]
+    public class OtherMessage : BaseMessage
+    {
+    }
+
+    public class CommunicatorTests
+    {
+        internal static readonly byte[] Group = { 224, 1, 2, 3 };
+
+        internal static Task<T> Next<T>(IObservable<T> messages)
+        {
+            return messages.FirstAsync().Timeout(TimeSpan.FromSeconds(5)).ToTask();
+        }
+
+        [Fact]
+        public async Task PublishedMessageArrivesTypedAtEveryListener()
+        {
+            var sender = new Communicator(Group, 4101);
+            var other = new Communicator(Group, 4101);
+            sender.Listen();
+            other.Listen();
+            var wrongType = new List<OtherMessage>();
+            sender.GenerateObservable<OtherMessage>().Subscribe(wrongType.Add);
+            other.GenerateObservable<OtherMessage>().Subscribe(wrongType.Add);
+            var atSender = Next(sender.GenerateObservable<TextMessage>());
+            var atOther = Next(other.GenerateObservable<TextMessage>());
+
+            sender.Publish(new TextMessage { Text = "hello" });
+
+            Assert.Equal("hello", (await atSender).Text);
+            Assert.Equal("hello", (await atOther).Text);
+            Assert.Empty(wrongType);
+        }
+
+        [Fact]
+        public async Task DatagramThatIsNoMessageIsSkipped()
+        {
+            var communicator = new Communicator(Group, 4102);
+            communicator.Listen();
+            var received = Next(communicator.GenerateObservable<TextMessage>());
+
+            using (var raw = new UdpClient())
+            {
+                raw.Send(new byte[] { 1, 2, 3, 4, 5 }, 5, new IPEndPoint(new IPAddress(Group), 4102));
+            }
+            communicator.Publish(new TextMessage { Text = "after" });
+
+            Assert.Equal("after", (await received).Text);
+        }
+
+        [Fact]
+        public void AddressOfThreeBytesIsRefused()
+        {
+            Assert.Throws<ArgumentException>(() => new Communicator(new byte[] { 224, 1, 2 }, 4103));
+        }
+    }
+}
