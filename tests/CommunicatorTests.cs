@@ -1,3 +1,4 @@
+extern alias phone;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -73,6 +74,29 @@ namespace Tests
         public void AddressOfThreeBytesIsRefused()
         {
             Assert.Throws<ArgumentException>(() => new Communicator(new byte[] { 224, 1, 2 }, 4103));
+        }
+
+        [Fact]
+        public async Task PhoneAndDesktopReceiveWhatTheOtherPublishes()
+        {
+            var phoneCommunicator = new phone::GarreNix.Communicator.Communicator(Group, 4104);
+            var desktop = new Communicator(Group, 4104);
+            phoneCommunicator.Listen();
+            desktop.Listen();
+            var atPhone = Next(phoneCommunicator.GenerateObservable<TextMessage>().Where(m => m.Text == "from desktop"));
+            var atDesktop = Next(desktop.GenerateObservable<TextMessage>().Where(m => m.Text == "from phone"));
+
+            // the phone drops what it publishes before its join completes, so publish until both arrive
+            var both = Task.WhenAll(atPhone, atDesktop);
+            while (!both.IsCompleted)
+            {
+                phoneCommunicator.Publish(new TextMessage { Text = "from phone" });
+                desktop.Publish(new TextMessage { Text = "from desktop" });
+                await Task.WhenAny(both, Task.Delay(100));
+            }
+
+            Assert.Equal("from desktop", (await atPhone).Text);
+            Assert.Equal("from phone", (await atDesktop).Text);
         }
     }
 }
