@@ -1,4 +1,4 @@
-// Stand-in for SharpSerializer (Polenter.Serialization), which no registry here serves: it hands on to DataContractSerializer.
+// Stand-in for SharpSerializer (Polenter.Serialization), which no registry here serves: it hands on to DataContractSerializer, always in binary XML.
 using System;
 using System.IO;
 using System.Runtime.Serialization;
@@ -9,12 +9,14 @@ namespace Polenter.Serialization
 {
     public class SharpSerializer
     {
-        /// <summary>
-        /// Writes binary XML whatever <paramref name="binarySerialization"/> says; the callers only ask for binary.
-        /// </summary>
         public SharpSerializer(bool binarySerialization)
         {
         }
+
+        /// <summary>
+        /// Deserialize refuses a type that does not derive from this one.
+        /// </summary>
+        public Type BaseType { get; set; } = typeof(object);
 
         public void Serialize(object data, Stream stream)
         {
@@ -35,6 +37,11 @@ namespace Polenter.Serialization
             using (var reader = new BinaryReader(stream, Encoding.UTF8, true))
             {
                 type = Type.GetType(reader.ReadString(), true);
+            }
+
+            if (!BaseType.IsAssignableFrom(type))
+            {
+                throw new SerializationException(type + " is not a " + BaseType);
             }
 
             using (var xml = XmlDictionaryReader.CreateBinaryReader(stream, XmlDictionaryReaderQuotas.Max))

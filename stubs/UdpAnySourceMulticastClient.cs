@@ -15,7 +15,6 @@ namespace System.Net.Sockets
 
         public bool MulticastLoopback
         {
-            get { return _client.MulticastLoopback; }
             set { _client.MulticastLoopback = value; }
         }
 

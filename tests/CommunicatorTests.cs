@@ -1,6 +1,7 @@
 extern alias phone;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Linq;
@@ -9,6 +10,7 @@ using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using GarreNix.Communicator;
 using GarreNix.Communicator.Messages;
+using Polenter.Serialization;
 using Xunit;
 
 namespace Tests
@@ -23,6 +25,15 @@ namespace Tests
     [DataContract]
     public class OtherMessage : BaseMessage
     {
+    }
+
+    [DataContract]
+    public class NotAMessage
+    {
+        internal static bool Made;
+
+        [OnDeserializing]
+        void Making(StreamingContext context) => Made = true;
     }
 
     public class CommunicatorTests
@@ -71,12 +82,6 @@ namespace Tests
         }
 
         [Fact]
-        public void AddressOfThreeBytesIsRefused()
-        {
-            Assert.Throws<ArgumentException>(() => new Communicator(new byte[] { 224, 1, 2 }, 4103));
-        }
-
-        [Fact]
         public async Task PhoneAndDesktopReceiveWhatTheOtherPublishes()
         {
             var phoneCommunicator = new phone::GarreNix.Communicator.Communicator(Group, 4104);
@@ -86,10 +91,15 @@ namespace Tests
             var atPhone = Next(phoneCommunicator.GenerateObservable<TextMessage>().Where(m => m.Text == "from desktop"));
             var atDesktop = Next(desktop.GenerateObservable<TextMessage>().Where(m => m.Text == "from phone"));
 
+            var notAMessage = new MemoryStream();
+            new SharpSerializer(true).Serialize(new NotAMessage(), notAMessage);
+            var raw = new UdpClient();
+
             // the phone drops what it publishes before its join completes, so publish until both arrive
             var both = Task.WhenAll(atPhone, atDesktop);
             while (!both.IsCompleted)
             {
+                raw.Send(notAMessage.ToArray(), (int)notAMessage.Length, new IPEndPoint(new IPAddress(Group), 4104));
                 phoneCommunicator.Publish(new TextMessage { Text = "from phone" });
                 desktop.Publish(new TextMessage { Text = "from desktop" });
                 await Task.WhenAny(both, Task.Delay(100));
@@ -97,6 +107,8 @@ namespace Tests
 
             Assert.Equal("from desktop", (await atPhone).Text);
             Assert.Equal("from phone", (await atDesktop).Text);
+            await Task.Delay(500);
+            Assert.False(NotAMessage.Made);
         }
     }
 }

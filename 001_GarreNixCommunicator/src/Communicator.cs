@@ -149,7 +149,7 @@ namespace GarreNix.Communicator
 					stream.Flush();
 					stream.Position = 0;
 
-					SharpSerializer serializer = new SharpSerializer(true);
+					SharpSerializer serializer = new SharpSerializer(true) { BaseType = typeof(BaseMessage) };
 
 					BaseMessage message = (BaseMessage)serializer.Deserialize(stream);
 

@@ -30,8 +30,8 @@ namespace GarreNix.Communicator
         public void Publish(BaseMessage message)
         {
             using (var memory = new MemoryStream())
+            using (var client = new UdpClient())
             {
-                var client = new UdpClient();
                 var serializer = new SharpSerializer(true);
 
                 serializer.Serialize(message, memory);
@@ -105,7 +105,7 @@ namespace GarreNix.Communicator
                     memory.Flush();
                     memory.Position = 0;
 
-                    var serializer = new SharpSerializer(true);
+                    var serializer = new SharpSerializer(true) {BaseType = typeof(BaseMessage)};
                     var message = (BaseMessage) serializer.Deserialize(memory);
 
                     if (OnMessageReceived != null)

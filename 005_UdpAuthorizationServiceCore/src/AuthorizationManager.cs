@@ -27,9 +27,9 @@ namespace UdpAuthorizationService.Core
                     string password;
                     var granted = users.TryGetValue(request.UserName, out password) && password == request.Password;
 
-                    communicator.Publish(new AuthorizationResponse {UserName = request.UserName, Granted = granted});
                     LoggingFacade.Logger.Log(new LogEvent(Severity.Info,
                                                           request.UserName + (granted ? " granted" : " denied")));
+                    communicator.Publish(new AuthorizationResponse {UserName = request.UserName, Granted = granted});
                 });
 
             LoggingFacade.Logger.Log(new LogEvent(Severity.Info, "Authorization service started"));
