@@ -74,9 +74,8 @@ namespace GarreNix.Communicator
             _networkObserverFactory =
                 Observable.FromAsyncPattern<byte[]>(client.BeginReceive, r =>
                     {
-                        var buffer = new IPEndPoint(IPAddress.Any, 0);
-                        var received = client.EndReceive(r, ref buffer);
-                        return received;
+                        var endpoint = new IPEndPoint(IPAddress.Any, 0);
+                        return client.EndReceive(r, ref endpoint);
                     });
 
             _networkObserver = _networkObserverFactory().Subscribe(OnReceive);
